@@ -11,6 +11,8 @@ namespace Redist.Installer
 
         static async Task Main(string[] args)
         {
+            Costura.AssemblyLoader.Attach();
+            var baseUrl = Environment.GetEnvironmentVariable("REDIST_BASE_URL") ?? "https://files.example/redist/";
             int percentComplete = 0;
             string currentDownloadName = "";
 
@@ -39,39 +41,39 @@ namespace Redist.Installer
         
             /* 2005 */
             currentDownloadName = "2005_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2005_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2005_x64.exe?raw=true");
             currentDownloadName = "2005_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2005_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2005_x86.exe?raw=true");
         
             /* 2008 */
             currentDownloadName = "2008_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2008_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2008_x64.exe?raw=true");
             currentDownloadName = "2008_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2008_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2008_x86.exe?raw=true");
         
             /* 2010 */
             currentDownloadName = "2010_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2010_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2010_x64.exe?raw=true");
             currentDownloadName = "2010_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2010_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2010_x86.exe?raw=true");
         
             /* 2012 */
             currentDownloadName = "2012_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2012_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2012_x64.exe?raw=true");
             currentDownloadName = "2012_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2012_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2012_x86.exe?raw=true");
         
             /* 2013 */
             currentDownloadName = "2013_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2013_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2013_x64.exe?raw=true");
             currentDownloadName = "2013_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2013_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2013_x86.exe?raw=true");
         
             /* 2015 / 16 / 17 / 18 / 19 */
             currentDownloadName = "2015-19_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2015_2017_2019_x64.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x64.exe?raw=true");
             currentDownloadName = "2015-19_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, "https://files.example/redist/2015_2017_2019_x86.exe?raw=true");
+            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x86.exe?raw=true");
         
             Console.WriteLine();
             Console.WriteLine("Files download finished!");
