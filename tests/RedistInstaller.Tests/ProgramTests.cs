@@ -11,8 +11,10 @@ namespace RedistInstaller.Tests
 {
     public class ProgramTests
     {
-        [Fact]
-        public void DownloadsAndInstallsTheTwelveRedistributables()
+        [Theory]
+        [InlineData(null)]
+        [InlineData("2010_x64.exe")]
+        public void DownloadsAndInstallsTheTwelveRedistributables(string failing)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -35,17 +37,21 @@ namespace RedistInstaller.Tests
                     RedirectStandardOutput = true,
                 };
                 start.EnvironmentVariables["REDIST_BASE_URL"] = "http://127.0.0.1:" + port + "/redist/";
+                start.EnvironmentVariables["REDIST_SETUP_FAIL"] = failing;
                 var installer = Process.Start(start);
                 installer.StandardInput.WriteLine();
                 installer.StandardInput.Close();
                 var output = installer.StandardOutput.ReadToEnd();
                 installer.WaitForExit();
 
-                Assert.Equal(0, installer.ExitCode);
+                Assert.Equal(failing == null ? 0 : 1, installer.ExitCode);
                 var names = new[] { "2005_x86", "2005_x64", "2008_x86", "2008_x64", "2010_x86", "2010_x64", "2012_x86", "2012_x64", "2013_x86", "2013_x64", "2015-19_x86", "2015-19_x64" };
                 Assert.All(names, name => Assert.True(File.Exists(Path.Combine(folder, name + ".exe")), name));
                 var expected = names.Select((name, i) => name + ".exe " + (i < 2 ? "/q" : i < 4 ? "/qb" : "/passive /norestart"));
                 Assert.Equal(expected, File.ReadAllLines(Path.Combine(folder, "installed.log")));
+                Assert.Equal(failing == null ? 12 : 11, output.Split('\n').Count(line => line.EndsWith("      done!")));
+                if (failing != null)
+                    Assert.Contains("Installing: 2010 x64...      failed! (exit code 1)\n", output);
                 Assert.EndsWith("Thanks for using Northwind's software!\nPress any key to continue . . .\n", output);
             }
             finally

@@ -38,6 +38,18 @@ namespace Redist.Installer
             {
                 await webClient.DownloadFileTaskAsync(new Uri(uri), "./" + currentDownloadName);
             }
+
+            // 3010: installed, a restart is needed (the installers run with /norestart).
+            bool Installed(Process process)
+            {
+                process.WaitForExit();
+                if (process.ExitCode == 0 || process.ExitCode == 3010)
+                    return true;
+                Environment.ExitCode = 1;
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine($"failed! (exit code {process.ExitCode})");
+                return false;
+            }
         
             /* 2005 */
             currentDownloadName = "2005_x64.exe";
@@ -84,21 +96,23 @@ namespace Redist.Installer
             
             Console.Write("Installing: 2005 x86...      ");
             
-            Process.Start("2005_x86.exe", "/q").WaitForExit();
+            if (Installed(Process.Start("2005_x86.exe", "/q")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
             Console.Write("Installing: 2005 x64...      ");
             
-            Process.Start("2005_x64.exe", "/q").WaitForExit();
+            if (Installed(Process.Start("2005_x64.exe", "/q")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
@@ -106,21 +120,23 @@ namespace Redist.Installer
             
             Console.Write("Installing: 2008 x86...      ");
             
-            Process.Start("2008_x86.exe", "/qb").WaitForExit();
+            if (Installed(Process.Start("2008_x86.exe", "/qb")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
 
             Console.Write("Installing: 2008 x64...      ");
             
-            Process.Start("2008_x64.exe", "/qb").WaitForExit();
+            if (Installed(Process.Start("2008_x64.exe", "/qb")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
@@ -128,21 +144,23 @@ namespace Redist.Installer
 
             Console.Write("Installing: 2010 x86...      ");
             
-            Process.Start("2010_x86.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2010_x86.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
 
             Console.Write("Installing: 2010 x64...      ");
             
-            Process.Start("2010_x64.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2010_x64.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
@@ -150,21 +168,23 @@ namespace Redist.Installer
 
             Console.Write("Installing: 2012 x86...      ");
             
-            Process.Start("2012_x86.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2012_x86.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
             Console.Write("Installing: 2012 x64...      ");
             
-            Process.Start("2012_x64.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2012_x64.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
@@ -172,42 +192,46 @@ namespace Redist.Installer
 
             Console.Write("Installing: 2013 x86...      ");
             
-            Process.Start("2013_x86.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2013_x86.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
             Console.Write("Installing: 2013 x64...      ");
             
-            Process.Start("2013_x64.exe", "/passive /norestart").WaitForExit();
-            
-            Console.ForegroundColor = ConsoleColor.Green;
+            if (Installed(Process.Start("2013_x64.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
 
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             Console.ResetColor();
             
             /* 2015 / 16 / 17 / 18 / 19 */
 
             Console.Write("Installing: 2015, 2017 & 2019 x86...      ");
             
-            Process.Start("2015-19_x86.exe", "/passive /norestart").WaitForExit();
+            if (Installed(Process.Start("2015-19_x86.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
             
-            Console.ForegroundColor = ConsoleColor.Green;
-            
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             
             Console.ResetColor();
             
             Console.Write("Installing: 2015, 2017 & 2019 x64...      ");
             
-            Process.Start("2015-19_x64.exe", "/passive /norestart").WaitForExit();
-            
-            Console.ForegroundColor = ConsoleColor.Green;
+            if (Installed(Process.Start("2015-19_x64.exe", "/passive /norestart")))
+            {
+                Console.ForegroundColor = ConsoleColor.Green;
 
-            Console.WriteLine("done!");
+                Console.WriteLine("done!");
+            }
             Console.ResetColor();
             
             Console.WriteLine();
