@@ -34,7 +34,7 @@ namespace Redist.Installer
                 Console.WriteLine("Downloading..." + currentDownloadName + " 100% complete       ");
             };
 
-            async Task HttpClientDownloadWithProgressAsync(WebClient webClient, string uri)
+            async Task DownloadWithProgressAsync(WebClient webClient, string uri)
             {
                 await webClient.DownloadFileTaskAsync(new Uri(uri), "./" + currentDownloadName);
             }
@@ -53,39 +53,39 @@ namespace Redist.Installer
         
             /* 2005 */
             currentDownloadName = "2005_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2005_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2005_x64.exe?raw=true");
             currentDownloadName = "2005_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2005_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2005_x86.exe?raw=true");
         
             /* 2008 */
             currentDownloadName = "2008_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2008_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2008_x64.exe?raw=true");
             currentDownloadName = "2008_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2008_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2008_x86.exe?raw=true");
         
             /* 2010 */
             currentDownloadName = "2010_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2010_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2010_x64.exe?raw=true");
             currentDownloadName = "2010_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2010_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2010_x86.exe?raw=true");
         
             /* 2012 */
             currentDownloadName = "2012_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2012_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2012_x64.exe?raw=true");
             currentDownloadName = "2012_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2012_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2012_x86.exe?raw=true");
         
             /* 2013 */
             currentDownloadName = "2013_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2013_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2013_x64.exe?raw=true");
             currentDownloadName = "2013_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2013_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2013_x86.exe?raw=true");
         
             /* 2015 / 16 / 17 / 18 / 19 */
             currentDownloadName = "2015-19_x64.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x64.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x64.exe?raw=true");
             currentDownloadName = "2015-19_x86.exe";
-            await HttpClientDownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x86.exe?raw=true");
+            await DownloadWithProgressAsync(client, baseUrl + "2015_2017_2019_x86.exe?raw=true");
         
             Console.WriteLine();
             Console.WriteLine("Files download finished!");
