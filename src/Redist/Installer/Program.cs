@@ -7,7 +7,7 @@ namespace Redist.Installer
 {
     class Program
     {
-        private static Stopwatch s;
+        private static Stopwatch stopwatch;
 
         static async Task Main(string[] args)
         {
@@ -16,13 +16,13 @@ namespace Redist.Installer
             int percentComplete = 0;
             string currentDownloadName = "";
 
-            s = Stopwatch.StartNew();
+            stopwatch = Stopwatch.StartNew();
             var client = new WebClient();
             client.DownloadProgressChanged += (sender, eventArgs) =>
             {
-                if (eventArgs.ProgressPercentage != percentComplete && s.ElapsedMilliseconds > 100)
+                if (eventArgs.ProgressPercentage != percentComplete && stopwatch.ElapsedMilliseconds > 100)
                 {
-                    s.Restart();
+                    stopwatch.Restart();
                     percentComplete = eventArgs.ProgressPercentage;
                     Console.SetCursorPosition(0, Console.CursorTop);
                     Console.Write($"Downloading... {currentDownloadName} {eventArgs.ProgressPercentage}% complete     ");
